@@ -79,8 +79,8 @@ public static class Installer {
       string attrPath=Path.Combine(backup,"attributes.json");if(!File.Exists(attrPath))File.WriteAllText(attrPath,serializer.Serialize(attrs.ConvertAll(x=>(int)x)),Encoding.UTF8);
       else{var old=new List<int>(serializer.Deserialize<int[]>(File.ReadAllText(attrPath,Encoding.UTF8)));Require(old.Count==2||old.Count==3,"Invalid backup attributes");if(old.Count==2){Require(isOriginal[2],"New texture backup requires original pic.arc");old.Add((int)attrs[2]);File.WriteAllText(attrPath,serializer.Serialize(old),Encoding.UTF8);}}
     }else if(action=="uninstall"){
-      Require(Directory.Exists(backup),"Original backup is missing");int[] old=serializer.Deserialize<int[]>(File.ReadAllText(Path.Combine(backup,"attributes.json"),Encoding.UTF8));Require(old.Length==3,"Invalid backup attributes");
-      for(int i=0;i<manifest.files.Length;i++){byte[] original=File.ReadAllBytes(Path.Combine(backup,manifest.files[i].path));Require(Hash(original)==manifest.files[i].originalSha256,"Backup hash mismatch");outputs.Add(original);attrs[i]=(FileAttributes)old[i];}
+      Require(Directory.Exists(backup),"Original backup is missing");int[] old=serializer.Deserialize<int[]>(File.ReadAllText(Path.Combine(backup,"attributes.json"),Encoding.UTF8));Require(old.Length==3||old.Length==2&&isOriginal[2],"Invalid backup attributes");
+      for(int i=0;i<manifest.files.Length;i++){byte[] original=i<old.Length?File.ReadAllBytes(Path.Combine(backup,manifest.files[i].path)):originals[i];Require(Hash(original)==manifest.files[i].originalSha256,"Backup hash mismatch");outputs.Add(original);if(i<old.Length)attrs[i]=(FileAttributes)old[i];}
     }else throw new ArgumentException("Use --check, --install, or --uninstall");
     // Each index is recorded before its Replace call, so a file that fails midway is also rolled
     // back. Rollback writes originals[i], which holds the bytes read at the start of this run, so

@@ -22,6 +22,12 @@ public class InstallerTests {
   static string Out(Action run){var w=new StringWriter();Console.SetOut(w);run();return w.ToString();}
   static void Hashes(string game,Func<Payload,string> expected){foreach(Payload p in Manifest().files)Assert.Equal(expected(p),Hex(Path.Combine(game,p.path)));}
   static int Main(string game,string action){return Installer.Main(new[]{"--game",game,"--"+action});}
+  // The earlier release: sh3.exe and msg.arc at the previous build, pic.arc untouched, a backup with two attribute entries.
+  static string Earlier(){
+    string g=Game(),backup=Path.Combine(g,Backup);Installer.Run(g,"install",Base);
+    File.Delete(Path.Combine(backup,"data/pic.arc"));File.WriteAllText(Path.Combine(backup,"attributes.json"),"[128,128]");
+    Copy(Path.Combine(Stubs,"previous"),g);File.Copy(Path.Combine(Stubs,"game/data/pic.arc"),Path.Combine(g,"data/pic.arc"),true);return g;
+  }
   static string Package(ModManifest m){string dir=Copy(Path.Combine(Base,"patches"),Path.Combine(Temp(),"patches"));File.WriteAllText(Path.Combine(dir,"../manifest.json"),Json.Serialize(m));return Path.GetDirectoryName(dir);}
   static byte[] Gz(params object[] parts){var m=new MemoryStream();using(var g=new GZipStream(m,CompressionMode.Compress))using(var w=new BinaryWriter(g))foreach(object p in parts)if(p is byte[] b)w.Write(b);else if(p is string s)w.Write(Encoding.UTF8.GetBytes(s));else if(p is byte k)w.Write(k);else w.Write(Convert.ToUInt32(p));return m.ToArray();}
   static byte[] Patch(byte[] from,byte[] to,uint length,uint count,params object[] ops){return Gz(new object[]{"SH3THP1\0",Sha(from),Sha(to),length,count}.Concat(ops).ToArray());}
@@ -34,7 +40,10 @@ public class InstallerTests {
     Assert.True(File.Exists(Path.Combine(g,Backup,"attributes.json")));Assert.Contains("already installed",Out(()=>Installer.Run(g,"install",Base)));
   }
   [Fact]public void InstallUpgradesPreviousBuild(){string g=Game();Assert.Equal(0,Main(g,"install"));Copy(Path.Combine(Stubs,"previous"),g);Assert.Contains("previous Thai mod (upgrade supported)",Out(()=>Installer.Run(g,"install",Base)));Hashes(g,p=>p.patchedSha256);}
-  [Fact]public void UninstallRestoresOriginals(){string g=Game();Assert.Equal(0,Main(g,"install"));File.SetAttributes(Path.Combine(g,"sh3.exe"),FileAttributes.ReadOnly);Assert.Equal(0,Main(g,"uninstall"));Hashes(g,p=>p.originalSha256);Assert.Equal(FileAttributes.Normal,File.GetAttributes(Path.Combine(g,"sh3.exe")));Assert.True(Directory.Exists(Path.Combine(g,Backup)));}
+  [Fact]public void UninstallRestoresOriginals(){
+    string g=Game();Assert.Equal(0,Main(g,"install"));File.SetAttributes(Path.Combine(g,"sh3.exe"),FileAttributes.ReadOnly);Assert.Equal(0,Main(g,"uninstall"));Hashes(g,p=>p.originalSha256);Assert.Equal(FileAttributes.Normal,File.GetAttributes(Path.Combine(g,"sh3.exe")));Assert.True(Directory.Exists(Path.Combine(g,Backup)));
+    g=Earlier();Assert.Equal(0,Main(g,"uninstall"));Hashes(g,p=>p.originalSha256);
+  }
   [Fact]public void ApplyCopiesAndInserts(){Assert.Equal(Result,Installer.Apply(Source,Patch(Source,Result,5,2,Ops)));}
 
   [Fact]public void ApplyRefusesBadPatches(){
@@ -56,11 +65,6 @@ public class InstallerTests {
     Refuses("uninstall","Original backup is missing",(g,m)=>{});Refuses("repair","Use --check, --install, or --uninstall",(g,m)=>{});
     Process running=null;try{Refuses("check","Close this game's sh3.exe",(g,m)=>{File.Copy("/bin/sleep",Path.Combine(g,"sh3.exe"),true);running=Process.Start(new ProcessStartInfo(Path.Combine(g,"sh3.exe"),"60"){UseShellExecute=false});});}finally{running?.Kill();}
   }
-  [Fact]public void UpgradeAppendsPicAttributesToAnOlderBackup(){
-    string g=Game(),backup=Path.Combine(g,Backup);Installer.Run(g,"install",Base);
-    File.Delete(Path.Combine(backup,"data/pic.arc"));File.WriteAllText(Path.Combine(backup,"attributes.json"),"[128,128]");
-    Copy(Path.Combine(Stubs,"previous"),g);File.Copy(Path.Combine(Stubs,"game/data/pic.arc"),Path.Combine(g,"data/pic.arc"),true);
-    Installer.Run(g,"install",Base);Assert.Equal(3,Json.Deserialize<int[]>(File.ReadAllText(Path.Combine(backup,"attributes.json"))).Length);
-  }
+  [Fact]public void UpgradeAppendsPicAttributesToAnOlderBackup(){string g=Earlier();Installer.Run(g,"install",Base);Assert.Equal(3,Json.Deserialize<int[]>(File.ReadAllText(Path.Combine(g,Backup,"attributes.json"))).Length);}
   [Fact]public void MainRefusesBadArguments(){Assert.Equal(1,Installer.Main(new[]{"--game",Game(),"--repair"}));Assert.Equal(1,Installer.Main(new[]{"--check"}));}
 }
