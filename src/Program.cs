@@ -15,7 +15,7 @@ public static class Installer {
   /// Produces lowercase hex with no dashes, the form the manifest hashes use.
   /// </summary>
   static string Hash(byte[] data){using(var sha=SHA256.Create())return BitConverter.ToString(sha.ComputeHash(data)).Replace("-","").ToLowerInvariant();}
-  static void Require(bool yes,string error){if(!yes)throw new InvalidDataException(error);}
+  static void Require(bool condition,string error){if(!condition)throw new InvalidDataException(error);}
   static byte[] Exact(BinaryReader r,int n){byte[] b=r.ReadBytes(n);Require(b.Length==n,"Truncated patch");return b;}
   public static byte[] Apply(byte[] original,byte[] patch){
     using(var input=new MemoryStream(patch))using(var gz=new GZipStream(input,CompressionMode.Decompress))using(var reader=new BinaryReader(gz)){
