@@ -20,10 +20,10 @@ public static class Installer {
   public static byte[] Apply(byte[] original,byte[] patch){
     using(var input=new MemoryStream(patch))using(var gz=new GZipStream(input,CompressionMode.Decompress))using(var reader=new BinaryReader(gz)){
       Require(Encoding.ASCII.GetString(Exact(reader,8))=="SH3THP1\0","Invalid patch signature");
-      byte[] patchOriginal=Exact(reader,32),patchedHash=Exact(reader,32);
+      byte[] originalHash=Exact(reader,32),patchedHash=Exact(reader,32);
       // The patch carries its own source hash, so it can only be applied to the exact file it was
       // built from.
-      Require(Hash(original)==BitConverter.ToString(patchOriginal).Replace("-","").ToLowerInvariant(),"Original file hash mismatch");
+      Require(Hash(original)==BitConverter.ToString(originalHash).Replace("-","").ToLowerInvariant(),"Original file hash mismatch");
       // Caps the output at 256 MiB and one million operations before the buffer is allocated.
       uint outLength=reader.ReadUInt32(),opCount=reader.ReadUInt32();Require(outLength<=256u*1024u*1024u&&opCount<=1000000u,"Patch limits exceeded");
       using(var output=new MemoryStream((int)outLength)){
